@@ -23,17 +23,22 @@ public class Traker
     {
         LoadFirmware(@"/home/jdoe/Firmware_V2.bin");
         _stereoCalibration = new StereoCalibrationData();
-        _camStereo = new VideoCapture(2, VideoCaptureAPIs.ANY);
+        // OPENDAY_CAMERA: a recording of the camera's frames, in place of the device
+        string? recording = Environment.GetEnvironmentVariable("OPENDAY_CAMERA");
+        _camStereo = recording == null ? new VideoCapture(2, VideoCaptureAPIs.ANY) : new VideoCapture(recording);
         if (!_camStereo.IsOpened())
         {
             Console.WriteLine("Errore eh! Non ho potuto aprire la PS4 Camera. coglione.");
             return;
         }
-        _camStereo.FrameWidth = 3448;
-        _camStereo.FrameHeight = 808;
-        _camStereo.AutoExposure = 0.25;
-        _camStereo.Exposure = -30;
-        _camStereo.Gain = 0;
+        if (recording == null)
+        {
+            _camStereo.FrameWidth = 3448;
+            _camStereo.FrameHeight = 808;
+            _camStereo.AutoExposure = 0.25;
+            _camStereo.Exposure = -30;
+            _camStereo.Gain = 0;
+        }
         _calibration = new Calibration();
         
     }
