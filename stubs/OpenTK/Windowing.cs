@@ -111,9 +111,10 @@ namespace OpenTK.Windowing.Desktop
             while (Glfw.glfwWindowShouldClose(_window) == 0)
             {
                 Glfw.glfwPollEvents();
-                if (Size != size)
+                var now = Size;
+                if (now != size)
                 {
-                    size = Size;
+                    size = now;
                     OnResize(new ResizeEventArgs(size));
                 }
                 OnUpdateFrame(new FrameEventArgs());
