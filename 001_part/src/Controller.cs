@@ -153,7 +153,7 @@ Console.WriteLine("Pairing succeeded!");
         private static extern int psmove_pair(IntPtr move);
 
         // Host bluetooth address
-        [DllImport("psmoveapi", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("psmoveapi", EntryPoint = "psmove_get_host_bluetooth_address", CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PSMove_Get_Host_Bluetooth_Address(IntPtr move);
 
         #endregion

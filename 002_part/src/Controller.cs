@@ -30,6 +30,12 @@ namespace OpenDay_Tracking
         private static extern void psmove_set_rumble(IntPtr move, byte rumble);
         
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+        private static extern void psmove_update_leds(IntPtr move);
+        
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr psmove_get_serial(IntPtr move);
+        
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         private static extern void psmove_util_get_data_dir(IntPtr path, int size);
         
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
@@ -63,6 +69,8 @@ namespace OpenDay_Tracking
             {
                 var move = psmove_connect_by_id(i);
                 if (move == IntPtr.Zero) continue;
+                var serial = System.Text.Encoding.ASCII.GetBytes(Marshal.PtrToStringAnsi(psmove_get_serial(move)) + "\0");
+                Marshal.Copy(serial, 0, _btaddr_str, Math.Min(serial.Length, 18));
                 psmove_disconnect(move);
                 connected = true;
                 break;
@@ -129,8 +137,8 @@ namespace OpenDay_Tracking
         {
             if (_move == IntPtr.Zero) return;
             psmove_set_leds(_move, r, g, b);
-            if (rumble > 0)
-                psmove_set_rumble(_move, rumble);
+            psmove_set_rumble(_move, rumble);
+            psmove_update_leds(_move);
         }
         
         public void Dispose()

@@ -42,7 +42,6 @@ namespace OpenDay_Tracking
             {
                 if ((float)ballPos.Value.X > EXIT_X_MIN && (float)ballPos.Value.X < EXIT_X_MAX)
                 {
-                    Collisions--;
                     IsColliding = false;
                 }
             }

@@ -188,12 +188,12 @@ namespace OpenDay_Tracking
                 Console.WriteLine($"Trying buffer size: {bufferSize}");
                 var buffer = new byte[bufferSize];
                 
-                // Request: 0xA1, 0x01, 0x0400
+                // Request: 0xA1, 0x01, 0x0304 (feature report 4)
                 var setup = new UsbSetupPacket
                 {
                     RequestType = 0xA1, // 10100001b - Device to host, Class, Interface
                     Request = 0x01,     // GET_REPORT
-                    Value = 0x0400,
+                    Value = 0x0304,
                     Index = 0,
                     Length = (short)bufferSize
                 };
@@ -311,7 +311,7 @@ namespace OpenDay_Tracking
             {
                 RequestType = 0x21, // Host-to-device Class Interface
                 Request = 0x09,     // SET_REPORT
-                Value = (short)0x0500,
+                Value = (short)0x0305, // feature report 5
                 Index = 0,
                 Length = (short)cmd.Length
             };

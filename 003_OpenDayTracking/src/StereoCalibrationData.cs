@@ -14,7 +14,7 @@ namespace OpenDay_Tracking
 
         public StereoCalibrationData()
         {
-            LeftCameraMatrix = new Mat(3, 3, MatType.CV_64F);
+            LeftCameraMatrix = new Mat(3, 3, MatType.CV_64F, Scalar.All(0));
             LeftCameraMatrix.Set(0, 0, 889.580367814549);
             LeftCameraMatrix.Set(1, 1, 867.851812240414);
             LeftCameraMatrix.Set(0, 2, 611.15120673804);
@@ -28,7 +28,7 @@ namespace OpenDay_Tracking
             LeftDistCoeffs.Set(0, 3, 0.00328156419);
             LeftDistCoeffs.Set(0, 4, 0.193620512655);
 
-            RightCameraMatrix = new Mat(3, 3, MatType.CV_64F);
+            RightCameraMatrix = new Mat(3, 3, MatType.CV_64F, Scalar.All(0));
             RightCameraMatrix.Set(0, 0, 874.813389220954);
             RightCameraMatrix.Set(1, 1, 854.510726032717);
             RightCameraMatrix.Set(0, 2, 638.051886147215);

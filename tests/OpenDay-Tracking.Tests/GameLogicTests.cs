@@ -6,7 +6,7 @@ namespace OpenDay_Tracking.Tests;
 public class GameLogicTests
 {
     [Fact]
-    public void UpdateCountsAHitOnceOnEntryAndClearsItInTheExitBand()
+    public void UpdateCountsEachHitOnceAndRearmsInTheExitBand()
     {
         var game = new GameLogic();
         game.Start();
@@ -21,9 +21,10 @@ public class GameLogicTests
 
         game.Update(new Point3d(500, 0, 0));
         Assert.False(game.IsColliding);
-        Assert.Equal(0, game.Collisions);
+        Assert.Equal(1, game.Collisions);
 
         game.Update(new Point3d(100, 100, 650));
+        Assert.Equal(2, game.Collisions);
         game.Reset();
         Assert.Equal(0, game.Collisions);
     }

@@ -41,6 +41,8 @@ public class TrakerTests
         var ball = new Point3d(100, -50, 700);
         Environment.SetEnvironmentVariable("OPENDAY_CAMERA", RecordBall(ball));
         var tracker = new Traker();
+        var calibration = new StereoCalibrationData(); // the camera matrices hold zeros where no value is set
+        Assert.Equal((5, 5), (Cv2.CountNonZero(calibration.LeftCameraMatrix), Cv2.CountNonZero(calibration.RightCameraMatrix)));
 
         static double Length(Point3d p) => Math.Sqrt(p.X * p.X + p.Y * p.Y + p.Z * p.Z);
         Point3d found = tracker.TriangulateBall();

@@ -31,8 +31,8 @@ public class UsbTests
     {
         string move = PlugInPsMove(out string devices);
         string control = Path.Combine(move, "control.log");
-        // GET_REPORT 0x04: controller 00:06:F7:11:22:33 in bytes 1-6, host AA:BB:CC:DD:EE:01 in 10-15, reversed
-        File.WriteAllBytes(Path.Combine(move, "in_0400"), new byte[]
+        // GET_REPORT feature report 4: controller 00:06:F7:11:22:33 in bytes 1-6, host AA:BB:CC:DD:EE:01 in 10-15, reversed
+        File.WriteAllBytes(Path.Combine(move, "in_0304"), new byte[]
             { 0x04, 0x33, 0x22, 0x11, 0xF7, 0x06, 0x00, 0, 0, 0, 0x01, 0xEE, 0xDD, 0xCC, 0xBB, 0xAA });
         string root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root)!;
@@ -49,7 +49,7 @@ public class UsbTests
         Assert.False(File.Exists(control)); // already paired to it: nothing written
         Environment.SetEnvironmentVariable("HCI_ADDRESS", "12:34:56:78:9A:BC");
         Assert.True(controller.PairToThisComputer());
-        Assert.Equal("21 09 0500 0000 05 bc 9a 78 56 34 12" + string.Concat(Enumerable.Repeat(" 00", 16)),
+        Assert.Equal("21 09 0305 0000 05 bc 9a 78 56 34 12" + string.Concat(Enumerable.Repeat(" 00", 16)),
             File.ReadAllText(control).TrimEnd());
 
         Assert.True(controller.ConnectViaBluetooth());
