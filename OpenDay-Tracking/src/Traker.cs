@@ -192,18 +192,16 @@ public class Traker
                     wIndex,                  // Index: indirizzo alto
                     (short)length);          // Length: dimensione chunk
 
-                int transferred;
-                bool ok = device.ControlTransfer(ref setup, chunk, length, out transferred);
+                bool ok = device.ControlTransfer(ref setup, chunk, length, out int transferred);
                 if (!ok || transferred != length)
                 {
                     Console.WriteLine($"Failed to send chunk at offset {offset}: sent {transferred}/{length}");
                     return;
                 }
 
-                wValue += 0x200;
+                wValue += chunkSize;
                 if (wValue == 0)
                 {
-                    wValue = 0;
                     wIndex++;
                 }
             }
@@ -215,7 +213,6 @@ public class Traker
                 ushort rebootValue = 0x2200;
                 ushort rebootIndex = 0x8018;
                 UsbSetupPacket rebootCmd = new UsbSetupPacket(0x40, 0, rebootValue, rebootIndex, 1);
-                int _;
                 device.ControlTransfer(ref rebootCmd, new byte[] { 0x5B }, 1, out _);
                 Console.WriteLine("Reboot command sent (normal return)");
             }
