@@ -174,8 +174,7 @@ namespace OpenDay_Tracking
         {
             // ZCM1 (PID 03d5) — most common for PS Move
             var finder = new UsbDeviceFinder(VID, PID_ZCM1);
-            var device = UsbDevice.OpenUsbDevice(finder);
-            return device;
+            return UsbDevice.OpenUsbDevice(finder);
         }
 
         private (byte[] controllerAddr, byte[] hostAddr) ReadBluetoothAddresses(IUsbDevice dev)
@@ -311,7 +310,7 @@ namespace OpenDay_Tracking
             {
                 RequestType = 0x21, // Host-to-device Class Interface
                 Request = 0x09,     // SET_REPORT
-                Value = (short)0x0305, // feature report 5
+                Value = 0x0305,     // feature report 5
                 Index = 0,
                 Length = (short)cmd.Length
             };
