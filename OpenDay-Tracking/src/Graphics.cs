@@ -191,23 +191,23 @@ namespace OpenDay_Tracking {
             // Calcola i vertici della sfera
             for (int latitude = 0; latitude <= latitudeSegments; latitude++) {
                 float theta = MathF.PI / 2 - latitude * deltaLatitude;  // Da π/2 a -π/2
-                float y = _ballRadius * MathF.Cos(theta);
+                float ringRadius = _ballRadius * MathF.Cos(theta);
                 float z = _ballRadius * MathF.Sin(theta);
 
                 for (int longitude = 0; longitude <= longitudeSegments; longitude++) {
                     float phi = longitude * deltaLongitude;
 
-                    float x1 = y * MathF.Cos(phi);  // Posizione X
-                    float y1 = y * MathF.Sin(phi);  // Posizione Y
+                    float x = ringRadius * MathF.Cos(phi);  // Posizione X
+                    float y = ringRadius * MathF.Sin(phi);  // Posizione Y
 
-                    vertices.Add(new Vector3(x1, y1, z));
+                    vertices.Add(new Vector3(x, y, z));
                 }
             }
 
             // Genera gli indici per creare la sfera
             for (int latitude = 0; latitude < latitudeSegments; latitude++) {
                 uint p0 = (uint)latitude * (uint)(longitudeSegments + 1);
-                uint p1 = (uint)p0 + (uint)longitudeSegments + 1;
+                uint p1 = p0 + (uint)longitudeSegments + 1;
 
                 for (int longitude = 0; longitude < longitudeSegments; longitude++, p0++, p1++) {
                     if (latitude != 0) {
@@ -260,19 +260,19 @@ namespace OpenDay_Tracking {
             // Calcolare i vertici del cilindro (circonferenza e altezza)
             for (int i = 0; i <= segments; i++) {
                 float angle = i * deltaAngle;
-                float x = cylinderRadius * MathF.Cos(angle);
+                float y = cylinderRadius * MathF.Cos(angle);
                 float z = cylinderRadius * MathF.Sin(angle);
 
-                cameraVertices.Add(new Vector3(-cylinderHeight / 2, x, z));  // Parte superiore
-                cameraVertices.Add(new Vector3(cylinderHeight / 2, x, z));   // Parte inferiore
+                cameraVertices.Add(new Vector3(-cylinderHeight / 2, y, z));  // Parte superiore
+                cameraVertices.Add(new Vector3(cylinderHeight / 2, y, z));   // Parte inferiore
             }
 
             // Calcolare gli indici per formare il cilindro (per collegare i vertici superiori e inferiori)
             for (uint i = 0; i < segments; i++) {
-                uint topStart = (uint)(i * 2);
-                uint topEnd = (uint)(topStart + 1);
+                uint topStart = i * 2;
+                uint topEnd = topStart + 1;
                 uint bottomStart = (uint)((i + 1) % (segments + 1)) * 2;
-                uint bottomEnd = (uint)(bottomStart + 1);
+                uint bottomEnd = bottomStart + 1;
 
                 // Aggiungi gli indici per il lato del cilindro
                 cameraIndices.Add(topStart);
