@@ -30,7 +30,7 @@ namespace OpenDay_Tracking
             // Sincronizzazione a frequenza fissa
             _timer += args.Time;
             _accumulator += args.Time;
-            // 2) Aggiorna fisica solo alla frequenza target
+            // Aggiorna fisica solo alla frequenza target
             while (_accumulator >= FrameInterval)
             {
                 UpdateFrame?.Invoke(this, new FrameEventArgs(FrameInterval));
@@ -46,7 +46,7 @@ namespace OpenDay_Tracking
         {
             base.OnRenderFrame(args);
             RenderFrame?.Invoke(this, args);
-            // 3) Rendering a massima velocità
+            // Rendering a massima velocità
             GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
             
             
