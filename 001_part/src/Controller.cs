@@ -31,7 +31,7 @@ namespace OpenDay_Tracking
                     return null;
 
                 // We'll attempt to get the host address in a string form.
-                IntPtr hostPtr = PSMove_Get_Host_Bluetooth_Address(handle);
+                IntPtr hostPtr = psmove_get_host_bluetooth_address(handle);
                 if (hostPtr == IntPtr.Zero)
                     return null;
 
@@ -85,7 +85,7 @@ namespace OpenDay_Tracking
             if (handle == IntPtr.Zero)
                 return false;
 
-            IntPtr addrPtr = PSMove_Get_Host_Bluetooth_Address(handle);
+            IntPtr addrPtr = psmove_get_host_bluetooth_address(handle);
             if (addrPtr == IntPtr.Zero)
                 return false;
 
@@ -153,8 +153,8 @@ Console.WriteLine("Pairing succeeded!");
         private static extern int psmove_pair(IntPtr move);
 
         // Host bluetooth address
-        [DllImport("psmoveapi", EntryPoint = "psmove_get_host_bluetooth_address", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IntPtr PSMove_Get_Host_Bluetooth_Address(IntPtr move);
+        [DllImport("psmoveapi", CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr psmove_get_host_bluetooth_address(IntPtr move);
 
         #endregion
     }
